@@ -1,5 +1,4 @@
 using Sage.CloudID.OAuthClient.Exceptions;
-using Sage.CloudID.OAuthClient.Interfaces;
 using Sage.CloudID.OAuthClient.Storage.Internal;
 using System;
 
@@ -202,7 +201,7 @@ namespace Sage.CloudID.OAuthClient.Storage
 				string storagePartition
 		)
 		{
-			return GenerateStorageKey(scope, audience, storagePartition).GetSHA1(appendDelimiter: true, hashTakeChars: 12);
+			return GenerateStorageKey(scope, audience, storagePartition).GetSHA1(base32Encode: true, maximumHashCharacters: 12);
 		}
 
 		/// <summary>

@@ -77,7 +77,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 			}
 
 			// Resolve the client's hash
-			_clientHash = clientID.GetSHA1(appendDelimiter: true, hashTakeChars: 12);
+			_clientHash = clientID.GetSHA1(base32Encode: true, maximumHashCharacters: 12);
 
 			// Set the internal root location
 			BaseDirectory = Path.Combine(BaseDirectory, _clientHash + Path.DirectorySeparatorChar.ToString());
