@@ -71,7 +71,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 			BaseDirectory = baseDirectory ?? string.Empty;
 
 			// Append a directory separator if need be
-			if (!BaseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase))
+			if (BaseDirectory.Length > 0 && !BaseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase))
 			{
 				BaseDirectory += Path.DirectorySeparatorChar.ToString();
 			}
