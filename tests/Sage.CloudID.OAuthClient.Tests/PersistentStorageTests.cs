@@ -9,21 +9,8 @@ namespace Sage.CloudID.OAuthClient.Tests
     /// <summary>
     /// Encrypted refresh token storage on disk, as <see cref="LowLevel.OAuthLowLevel"/> uses it
     /// </summary>
-    public class PersistentStorageTests : IDisposable
+    public class PersistentStorageTests : TemporaryFolderTest
     {
-        /// <summary>
-        /// Fresh temporary folder of this test
-        /// </summary>
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-
-        /// <summary>
-        /// Delete the temporary folder
-        /// </summary>
-        public void Dispose() {
-            if (Directory.Exists(_folder))
-                Directory.Delete(_folder, recursive: true);
-        }
-
         /// <summary>
         /// A stored token is read back by a new instance, encrypted on disk, seen only under its own
         /// audience and partition, and removed by Clear, ClearAll, an expired token or null
@@ -31,11 +18,11 @@ namespace Sage.CloudID.OAuthClient.Tests
         [Fact]
         public void StoresEncryptedTokensPerAudienceAndPartition() {
             const string clientID = "persistent-folder";
-            new PersistentOAuthRefreshTokenStorage(_folder).Store(TestTokens.Live("refresh-secret"), clientID, "scope", "aud", "one");
-            var storage = new PersistentOAuthRefreshTokenStorage(_folder);
+            new PersistentOAuthRefreshTokenStorage(Folder).Store(TestTokens.Live("refresh-secret"), clientID, "scope", "aud", "one");
+            var storage = new PersistentOAuthRefreshTokenStorage(Folder);
 
             Assert.Equal("refresh-secret", storage.Read(clientID, "scope", "aud", "One").RawToken.FromSecureString());
-            Assert.DoesNotContain(Directory.GetFiles(_folder, "*", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains("refresh-secret"));
+            Assert.DoesNotContain(Directory.GetFiles(Folder, "*", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains("refresh-secret"));
             Assert.Null(storage.Read(clientID, "scope", "other", "one"));
             Assert.Null(storage.Read(clientID, "scope", "aud", "two"));
 
@@ -80,9 +67,9 @@ namespace Sage.CloudID.OAuthClient.Tests
         [Fact]
         public void DamagedKeyFileFailsRead() {
             const string clientID = "persistent-key";
-            var storage = new PersistentOAuthRefreshTokenStorage(_folder);
+            var storage = new PersistentOAuthRefreshTokenStorage(Folder);
             storage.Store(TestTokens.Live("keyed-secret"), clientID, "scope", "aud");
-            string keyFile = Directory.GetFiles(_folder, "ek.oa.cid", SearchOption.AllDirectories).Single();
+            string keyFile = Directory.GetFiles(Folder, "ek.oa.cid", SearchOption.AllDirectories).Single();
             File.WriteAllBytes(keyFile, new byte[] { 1, 2, 3, 4 });
 
             Assert.ThrowsAny<Exception>(() => storage.Read(clientID, "scope", "aud"));
