@@ -51,7 +51,7 @@ namespace Example
             try {
                 var oauth = new OAuth(log, persistentStorageLocation: folder);
                 var signedIn = await oauth.AuthoriseAsync(factory, audience, new OAuthOptions { ForceUserInteraction = true });
-                Console.WriteLine($"signed in: {signedIn.IDToken.User.FindFirst("name").Value}, access token expires {signedIn.AccessToken.Expiry}");
+                Console.WriteLine($"signed in: {signedIn.IDToken?.User?.FindFirst("name")?.Value}, access token expires {signedIn.AccessToken.Expiry}");
 
                 var existing = await oauth.AuthoriseAsync(factory, audience);
                 Console.WriteLine($"existing token reused: {existing.AccessToken.RawToken.FromSecureString() == signedIn.AccessToken.RawToken.FromSecureString()}");
@@ -69,7 +69,7 @@ namespace Example
                 string resultUrl = factory._client.SignIn(begun.AuthorisationState.StartUrl);
                 Console.WriteLine("server flow result URL accepted: " + begun.AuthorisationResultUrlChecker.IsAuthorisationResultUrl(resultUrl));
                 var ended = await service.EndAuthorisationAsync(factory, begun.AuthorisationState, resultUrl, audience);
-                Console.WriteLine("server flow signed in: " + ended.IDToken.User.FindFirst("name").Value);
+                Console.WriteLine("server flow signed in: " + ended.IDToken?.User?.FindFirst("name")?.Value);
 
                 Console.WriteLine("logout: " + await oauth.LogoutAsync(factory));
                 return 0;

@@ -77,7 +77,7 @@ namespace Sage.CloudID.OAuthClient
             // Compute SHA-1 hash
             byte[] hash;
             using (var sha = new SHA1Managed())
-                hash = sha.ComputeHash(Encoding.ASCII.GetBytes(value));
+                hash = sha.ComputeHash(Encoding.UTF8.GetBytes(value));
 
             // If base32 encoding is required...
             if (base32Encode)

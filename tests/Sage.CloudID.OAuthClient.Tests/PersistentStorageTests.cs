@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security;
+using System.Text;
+using Sage.CloudID.OAuthClient.Exceptions;
 using Sage.CloudID.OAuthClient.Storage;
+using Sage.CloudID.OAuthClient.Storage.Internal;
 using Xunit;
 
 namespace Sage.CloudID.OAuthClient.Tests
@@ -59,6 +63,49 @@ namespace Sage.CloudID.OAuthClient.Tests
             finally {
                 storage.ClearAll(clientID);
             }
+        }
+
+        /// <summary>
+        /// The same token stored twice is encrypted afresh each time, and a token file whose
+        /// authentication code is changed is refused
+        /// </summary>
+        [Fact]
+        public void EncryptsEachStoreAfreshAndRefusesAlteredFile() {
+            const string clientID = "persistent-iv";
+            var storage = new PersistentOAuthRefreshTokenStorage(Folder);
+            Token token = TestTokens.Live("same-secret");
+            storage.Store(token, clientID, "scope", "aud");
+            string tokenFile = Directory.GetFiles(Folder, "rt-*", SearchOption.AllDirectories).Single();
+            string first = File.ReadAllText(tokenFile);
+            storage.Store(token, clientID, "scope", "aud");
+            string second = File.ReadAllText(tokenFile);
+            Assert.NotEqual(first, second);
+
+            int start = second.IndexOf(':') + 1;
+            byte[] data = Convert.FromBase64String(second.Substring(start));
+            data[data.Length - 1] ^= 1;
+            File.WriteAllText(tokenFile, second.Substring(0, start) + Convert.ToBase64String(data));
+            Assert.Throws<OAuthStorageException>(() => storage.Read(clientID, "scope", "aud"));
+        }
+
+        /// <summary>
+        /// A token file written under the key file's IV, with no authentication code, still reads
+        /// </summary>
+        [Fact]
+        public void ReadsTokenFileWrittenUnderKeyFileIV() {
+            const string clientID = "persistent-legacy";
+            var storage = new PersistentOAuthRefreshTokenStorage(Folder);
+            storage.Store(TestTokens.Live("legacy-secret"), clientID, "scope", "aud");
+            string tokenFile = Directory.GetFiles(Folder, "rt-*", SearchOption.AllDirectories).Single();
+            var keyHelper = new EncryptionKeyHelper();
+            using (var context = new FileStreamContext(clientID, false, Folder)) {
+                keyHelper.ReadKeyFile(context, "ek.oa.cid", clientID, out SecureString key, out SecureString iv);
+                byte[] plain = Encoding.UTF8.GetBytes(new SerialisableToken(TestTokens.Live("legacy-secret")).Serialise());
+                using (var encryptor = keyHelper.GetRijndaelManaged(key, iv).CreateEncryptor())
+                    File.WriteAllText(tokenFile, Convert.ToBase64String(encryptor.TransformFinalBlock(plain, 0, plain.Length)));
+            }
+
+            Assert.Equal("legacy-secret", storage.Read(clientID, "scope", "aud").RawToken.FromSecureString());
         }
 
         /// <summary>

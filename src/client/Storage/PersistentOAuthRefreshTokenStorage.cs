@@ -162,11 +162,14 @@ namespace Sage.CloudID.OAuthClient.Storage
 			// Get the target storage location for refresh tokens
 			string storageSubPath = GetRefreshTokenFileName(storageKeyHash);
 
-			// Open the encrypted file storage
-			using (IEncryptedFileStorage encryptedStorage = GetEncryptedFileStorage(clientID))
+			lock (_refreshTokenLock)
 			{
-				// Delete the refresh token file
-				encryptedStorage.DeleteValue(storageSubPath);
+				// Open the encrypted file storage
+				using (IEncryptedFileStorage encryptedStorage = GetEncryptedFileStorage(clientID))
+				{
+					// Delete the refresh token file
+					encryptedStorage.DeleteValue(storageSubPath);
+				}
 			}
 		}
 
@@ -181,11 +184,14 @@ namespace Sage.CloudID.OAuthClient.Storage
 				throw new ArgumentNullException(nameof(clientID));
 			}
 
-			// Open the encrypted file storage
-			using (IEncryptedFileStorage encryptedStorage = GetEncryptedFileStorage(clientID))
+			lock (_refreshTokenLock)
 			{
-				// Delete all stored data for the client
-				encryptedStorage.DeleteAll();
+				// Open the encrypted file storage
+				using (IEncryptedFileStorage encryptedStorage = GetEncryptedFileStorage(clientID))
+				{
+					// Delete all stored data for the client
+					encryptedStorage.DeleteAll();
+				}
 			}
 		}
 

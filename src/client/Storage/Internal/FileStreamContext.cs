@@ -165,18 +165,21 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 			// Resolve the file mode
 			FileMode fileMode = overwrite ? FileMode.Create : FileMode.Append;
 
+			// Appending allows write access only
+			FileAccess fileAccess = overwrite ? FileAccess.ReadWrite : FileAccess.Write;
+
 			// Check if we're using isolated storage
 			if (!_useIsolatedStorage)
 			{
 				// Open the file for writing through the file streaming API
-				return new FileStream(target, fileMode, FileAccess.ReadWrite);
+				return new FileStream(target, fileMode, fileAccess);
 			}
 
 			// Return an IsolatedStorageFileStream
 			return new IsolatedStorageFileStream(
 				target,
 				fileMode,
-				FileAccess.ReadWrite,
+				fileAccess,
 				_isolatedStorageFile
 			);
 		}
