@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System;
 using System.Security.Cryptography;
 using System.Security.Principal;
-#if NETSTANDARD
-#endif
 #if NETSTANDARD || WINDOWS_UWP
 using System.Runtime.CompilerServices;
 #endif
