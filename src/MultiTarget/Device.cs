@@ -1,4 +1,4 @@
-#if (NOTIface || ANDROID || IOS)
+#if (WINDOWS_UWP || ANDROID || IOS)
 #else
 using System;
 using System.Runtime.InteropServices;
