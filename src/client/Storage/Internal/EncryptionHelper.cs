@@ -41,7 +41,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 		/// <summary>
 		/// Provides related operations regarding the encryption key
 		/// </summary>
-		private readonly EncryptionKeyHelper _encryptionKeyHandler;
+		private readonly EncryptionKeyHelper _encryptionKeyHelper;
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="EncryptionHelper"/> class
@@ -55,11 +55,11 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 			string entropy
 		)
 		{
-			// Create the encryption key handler
-			_encryptionKeyHandler = new EncryptionKeyHelper();
+			// Create the encryption key helper
+			_encryptionKeyHelper = new EncryptionKeyHelper();
 
 			// Read (or generate) the key/iv pair from the key file
-			_encryptionKeyHandler.ReadKeyFile(fileStreamContext, keyFilePath, entropy, out _key, out _iv);
+			_encryptionKeyHelper.ReadKeyFile(fileStreamContext, keyFilePath, entropy, out _key, out _iv);
 		}
 
 		#region Public Methods
@@ -128,7 +128,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 		private string Encrypt(string plainText, SecureString key)
 		{
 			// Without an IV, a fresh one is generated
-			using (RijndaelManaged rijndael = _encryptionKeyHandler.GetRijndaelManaged(key))
+			using (RijndaelManaged rijndael = _encryptionKeyHelper.GetRijndaelManaged(key))
 			{
 				// Create an Encryptor from the Key and IV
 				byte[] rawData = Encoding.UTF8.GetBytes(plainText);
@@ -153,7 +153,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 		/// <exception cref="CryptographicException">Thrown if the cipher-text fails its authentication check</exception>
 		private string Decrypt(string cipherText, SecureString key, SecureString iv)
 		{
-			using (RijndaelManaged rijndael = _encryptionKeyHandler.GetRijndaelManaged(key, iv))
+			using (RijndaelManaged rijndael = _encryptionKeyHelper.GetRijndaelManaged(key, iv))
 			{
 				// Cipher-text without the prefix has no IV or authentication code of its own
 				bool authenticated = cipherText.StartsWith(AuthenticatedPrefix, StringComparison.Ordinal);

@@ -51,7 +51,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 		/// <summary>
 		/// The encryption handler instance
 		/// </summary>
-		private readonly IEncryptionHandler _encryptionHelper;
+		private readonly IEncryptionHandler _encryptionHandler;
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="EncryptionKeyHelper"/> class.
@@ -59,7 +59,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 		/// <param name="encryptionHelper">Encryption handling instance to use, or null to default</param>
 		public EncryptionKeyHelper(IEncryptionHandler encryptionHelper = null)
 		{
-			_encryptionHelper = encryptionHelper ?? new EncryptionHandler();
+			_encryptionHandler = encryptionHelper ?? new EncryptionHandler();
 		}
 
 		/// <summary>
@@ -220,7 +220,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 
 				xmlDocument.LoadXml(
 					Encoding.UTF8.GetString(
-						_encryptionHelper.Decrypt(
+						_encryptionHandler.Decrypt(
 							memoryStream.ToArray(),
 							Encoding.UTF8.GetBytes(entropy)
 						)
@@ -288,7 +288,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 			using (System.IO.FileStream fileStream = fileStreamContext.OpenWrite(keyFilePath, overwrite: true))
 			{
 				// Encrypt the key file data
-				byte[] encryptedKeyFileData = _encryptionHelper.Encrypt(
+				byte[] encryptedKeyFileData = _encryptionHandler.Encrypt(
 					Encoding.UTF8.GetBytes(keyDocument.OuterXml),
 					Encoding.UTF8.GetBytes(entropy)
 				);
