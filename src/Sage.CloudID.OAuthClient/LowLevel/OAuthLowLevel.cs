@@ -325,8 +325,7 @@ namespace Sage.CloudID.OAuthClient.LowLevel
                 audience = this.SanitiseAudience(audience);
                 storagePartition = this.SanitiseStoragePartition(storagePartition);
 
-                Token existingToken = _refreshTokenStorageOverride.Read(clientID, scope, audience, storagePartition);
-                return existingToken;
+                return _refreshTokenStorageOverride.Read(clientID, scope, audience, storagePartition);
             }
             catch (Exception exception)
             {

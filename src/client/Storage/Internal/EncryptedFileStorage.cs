@@ -168,9 +168,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 				throw new ArgumentNullException(nameof(token));
 			}
 
-			SerialisableToken tempToken = new SerialisableToken(token);
-
-			StoreValue(key, tempToken.Serialise(), overwrite);
+			StoreValue(key, new SerialisableToken(token).Serialise(), overwrite);
 		}
 
 		/// <summary>

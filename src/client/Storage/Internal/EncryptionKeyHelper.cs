@@ -159,10 +159,7 @@ namespace Sage.CloudID.OAuthClient.Storage.Internal
 			XmlDocument xmlDocument = LoadAndDecrypt(fileStreamContext, keyFilePath, entropy);
 
 			// Return the key data (value) node
-			XmlNode keyDataNode = xmlDocument[KeyDataNode];
-
-			// Return the key data node
-			return keyDataNode;
+			return xmlDocument[KeyDataNode];
 		}
 
 		/// <summary>
